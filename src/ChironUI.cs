@@ -154,7 +154,7 @@ namespace EasyBLE
         private void Error(string msg)
         {
             MessageBox.Show("We are sorry. EasyBLE cannot continue and will shut down.\n" + msg, "Oops", MessageBoxButton.OK, MessageBoxImage.Error);
-            Application.Current.Shutdown();
+            this.Dispatch(() => Application.Current.Shutdown());
         }
 
         /// <summary>

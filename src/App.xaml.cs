@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace EasyBLE
+{
+    public partial class App : Application
+    {
+    }
+}
