@@ -387,11 +387,13 @@ namespace EasyBLE
             bw.DoWork += delegate(object s, DoWorkEventArgs e)
             {
                 var Address = e.Argument as BdAddress;
-                // HCI init must succeed before BLE init uses the shared UART. Either failure fires
-                // CmdFail, which returns Initializing to None.
+                // HCI init must succeed before BLE init uses the shared UART. Either failure closes
+                // the UART, so that a later Select can open the port again, and fires CmdFail,
+                // which returns Initializing to None.
                 ChironError ce = ChironHci.Init(Address);
                 if (ce.Code == false)
                 {
+                    if (ChironUart != null) ChironUart.Close();
                     UpdateState(ChironEvent.CmdFail, ce.Msg);
                     return;
                 }
@@ -399,6 +401,7 @@ namespace EasyBLE
                 ce = ChironBle.Init(ChironUart, lManufacturerName, lDeviceName);
                 if (ce.Code == false)
                 {
+                    if (ChironUart != null) ChironUart.Close();
                     UpdateState(ChironEvent.CmdFail, ce.Msg);
                     return;
                 }
