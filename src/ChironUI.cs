@@ -328,15 +328,15 @@ namespace EasyBLE
                         // convert
                         string a = Address.ToString().Replace(':', '_');
 
-                        // write
+                        // read
                         string myFilePath = Helper.GetUserAppDataPath() + a + "_properties.xml";
                         ChironProperties c = new ChironProperties();
                         // FileMode.Open throws when no file exists yet, and the empty catch then
                         // keeps the current names.
-                        using (System.IO.FileStream writer = new System.IO.FileStream(myFilePath, System.IO.FileMode.Open))
+                        using (System.IO.FileStream stream = new System.IO.FileStream(myFilePath, System.IO.FileMode.Open))
                         {
                             System.Xml.XmlDictionaryReader reader =
-                                System.Xml.XmlDictionaryReader.CreateTextReader(writer, new System.Xml.XmlDictionaryReaderQuotas());
+                                System.Xml.XmlDictionaryReader.CreateTextReader(stream, new System.Xml.XmlDictionaryReaderQuotas());
                             var ser = new System.Runtime.Serialization.DataContractSerializer(typeof(ChironProperties));
                             c = (ChironProperties)ser.ReadObject(reader, true);
                         }
